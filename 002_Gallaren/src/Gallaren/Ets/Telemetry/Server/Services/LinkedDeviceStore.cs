@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using Gallaren.Ets.Telemetry.Server.Helpers;
+using Gallaren.Ets.Telemetry.Server.Properties;
 
 namespace Gallaren.Ets.Telemetry.Server.Services
 {

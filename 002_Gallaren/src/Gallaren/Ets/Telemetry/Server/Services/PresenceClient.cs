@@ -8,6 +8,7 @@
  * and the tunnel list uses its own lock.
  */
 using Gallaren.Ets.Telemetry.Server.Helpers;
+using Gallaren.Ets.Telemetry.Server.Properties;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.SignalR.Protocol;
 using Microsoft.Extensions.DependencyInjection;

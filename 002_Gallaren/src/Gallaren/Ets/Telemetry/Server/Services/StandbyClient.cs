@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Gallaren.Ets.Telemetry.Server.Helpers;
+using Gallaren.Ets.Telemetry.Server.Properties;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
