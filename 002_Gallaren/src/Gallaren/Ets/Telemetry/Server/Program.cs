@@ -1,0 +1,38 @@
+/*
+ * The program's start: loads the settings, creates the pairing and device services and opens the
+ * main window, which shows the pairing code and the linked devices.
+ */
+using System;
+using System.Windows.Forms;
+using Gallaren.Ets.Telemetry.Server.Helpers;
+using Gallaren.Ets.Telemetry.Server.Properties;
+using Gallaren.Ets.Telemetry.Server.Services;
+using Gallaren.Ets.Telemetry.Server.Ui;
+
+namespace Gallaren.Ets.Telemetry.Server
+{
+    public static class Program
+    {
+        static readonly TimeSpan PairingTtl = TimeSpan.FromMinutes(10);
+
+        [STAThread]
+        public static void Main()
+        {
+            log4net.Config.BasicConfigurator.Configure();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            var settings = Settings.Default;
+            if (string.IsNullOrEmpty(settings.PcId))
+            {
+                settings.PcId = Guid.NewGuid().ToString("N");
+                settings.Save();
+            }
+
+            var devices = new LinkedDeviceStore(settings);
+            var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port,
+                () => new string[0], PairingTtl);
+            Application.Run(new MainForm(pairing, devices));
+        }
+    }
+}

@@ -1,0 +1,36 @@
+/*
+ * The main window: the pairing panel beside the linked devices card, in the dark theme, with the
+ * card's tooltip above both. The card is refreshed every second.
+ */
+using System.Drawing;
+using System.Windows.Forms;
+using Gallaren.Ets.Telemetry.Server.Services;
+
+namespace Gallaren.Ets.Telemetry.Server.Ui
+{
+    public sealed class MainForm : Form
+    {
+        public MainForm(PairingSessionService pairing, LinkedDeviceStore devices)
+        {
+            Text = "Gallaren Telemetry Server";
+            BackColor = DarkTheme.Window;
+            ForeColor = DarkTheme.Text;
+            ClientSize = new Size(860, 560);
+
+            var tooltip = new TooltipPanel();
+            var link = new LinkDevicePanel(pairing) { Location = new Point(16, 16), Size = new Size(400, 528) };
+            var card = new LinkedDevicesCard(tooltip) { Location = new Point(432, 16), Size = new Size(412, 528) };
+            card.RemoveRequested += devices.Remove;
+            Controls.Add(tooltip);
+            Controls.Add(link);
+            Controls.Add(card);
+            tooltip.BringToFront();
+
+            var timer = new Timer { Interval = 1000 };
+            timer.Tick += (s, e) => card.Update(devices.Sorted(), null);
+            timer.Start();
+            Shown += (s, e) => card.Update(devices.Sorted(), null);
+            FormClosed += (s, e) => { timer.Dispose(); pairing.Cancel(); };
+        }
+    }
+}
