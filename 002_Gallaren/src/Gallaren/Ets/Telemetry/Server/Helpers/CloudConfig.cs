@@ -1,5 +1,5 @@
 /*
- * Fixed cloud settings plus the local port, which alone comes from configuration.
+ * Fixed cloud settings plus the local port and the API base URL, which come from configuration.
  */
 using System.Configuration;
 
@@ -18,6 +18,7 @@ namespace Gallaren.Ets.Telemetry.Server.Helpers
         public static readonly int Port = int.Parse(ConfigurationManager.AppSettings["Port"] ?? "31377");
 
         private const string ProductionApiBaseUrl = "https://api.relay-app.example";
-        public const string ApiBaseUrl = ProductionApiBaseUrl;
+        // The app setting CloudApiBaseUrl points runs and tests at another host.
+        public static readonly string ApiBaseUrl = ConfigurationManager.AppSettings["CloudApiBaseUrl"] ?? ProductionApiBaseUrl;
     }
 }
