@@ -1,18 +1,21 @@
 /*
- * The program's start: loads the settings, creates the pairing and device services and opens the
+ * The program's start: runs the setup steps not yet done, loads the settings, creates the pairing and device services and opens the
  * main window, which shows the pairing code and the linked devices.
  */
 using System;
 using System.Windows.Forms;
+using log4net;
 using Gallaren.Ets.Telemetry.Server.Helpers;
 using Gallaren.Ets.Telemetry.Server.Properties;
 using Gallaren.Ets.Telemetry.Server.Services;
+using Gallaren.Ets.Telemetry.Server.Setup;
 using Gallaren.Ets.Telemetry.Server.Ui;
 
 namespace Gallaren.Ets.Telemetry.Server
 {
     public static class Program
     {
+        static readonly ILog Log = LogManager.GetLogger(typeof(Program));
         static readonly TimeSpan PairingTtl = TimeSpan.FromMinutes(10);
 
         [STAThread]
@@ -29,10 +32,25 @@ namespace Gallaren.Ets.Telemetry.Server
                 settings.Save();
             }
 
+            foreach (var step in SetupManager.Steps) RunStep(step);
+
             var devices = new LinkedDeviceStore(settings);
             var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port,
                 () => new string[0], PairingTtl);
             Application.Run(new MainForm(pairing, devices));
+        }
+
+        // A failed step is logged and the start goes on.
+        static void RunStep(ISetup step)
+        {
+            string name = step.GetType().Name;
+            try
+            {
+                if (step.IsDone) { Log.Info("Setup " + name + ": done"); return; }
+                step.Run();
+                Log.Info("Setup " + name + ": ran");
+            }
+            catch (Exception e) { Log.Warn("Setup " + name + ": failed: " + e.Message); }
         }
     }
 }
