@@ -116,7 +116,7 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 			var walker = new Walker { Units = found };
 			var result = new JObject();
 			foreach (var path in paths)
-				result[path.Text] = found.TryGetValue(path.Unit, out var start) ? walker.Walk(start, path, 0) : JValue.CreateNull();
+				result[path.Text] = tried.TryGetValue(path.Unit, out var start) ? walker.Walk(start, path, 0) : JValue.CreateNull();
 			return result;
 		}
 

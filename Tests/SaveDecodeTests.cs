@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Gallaren.Ets.Telemetry.Server.Data;
+using NUnit.Framework;
+using SIIDecryptSharp;
+
+namespace Tests
+{
+    public class SaveDecodeTests
+    {
+        readonly List<byte> _b = new List<byte>();
+        [SetUp] public void Clear() => _b.Clear();
+        void U32(uint v) => _b.AddRange(BitConverter.GetBytes(v));
+        void Str(string s) { U32((uint)Encoding.UTF8.GetByteCount(s)); _b.AddRange(Encoding.UTF8.GetBytes(s)); }
+        void Token(string s)
+        {
+            ulong v = 0;
+            foreach (char c in s.Reverse()) v = v * 38 + (ulong)("0123456789abcdefghijklmnopqrstuvwxyz_".IndexOf(c) + 1);
+            _b.AddRange(BitConverter.GetBytes(v));
+        }
+        void Id(params string[] parts) { _b.Add((byte)parts.Length); foreach (var p in parts) Token(p); }
+        void Def(uint id, string name, params (uint type, string field)[] fields)
+        {
+            U32(0); _b.Add(1); U32(id); Str(name);
+            foreach (var f in fields) { U32(f.type); Str(f.field); }
+            U32(0);
+        }
+
+        string Save()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, _b.ToArray());
+            return path;
+        }
+
+        static string Read(string path, string paths, out BSII_DecodeReport report)
+        {
+            var text = Decryptor.Decrypt(path, out report, true);
+            using (var reader = new StreamReader(new MemoryStream(text)))
+                return SaveReader.Read(reader, SavePath.ParseList(paths)).ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        [Test]
+        public void BinarySaveIsReadThroughItsReferencesWithACleanReport()
+        {
+            _b.AddRange(Encoding.ASCII.GetBytes("BSII")); U32(2);
+            Def(1, "economy", (1, "name"), (49, "money"), (57, "player"), (2, "tags"));
+            Def(2, "player", (37, "xp"), (53, "online"));
+            U32(1); Id("company", "volatile"); Str("Talva"); _b.AddRange(BitConverter.GetBytes(123456L)); Id("player", "me");
+            U32(2); Str("a"); Str("b c");
+            U32(2); Id("player", "me"); U32(unchecked((uint)-5)); _b.Add(1);
+
+            var json = Read(Save(), "economy.name,money,tags;economy.player>xp,online", out var report);
+
+            Assert.That(json, Is.EqualTo("{\"economy.name,money,tags\":{\"name\":\"\\\"Talva\\\"\",\"money\":\"123456\",\"tags\":[\"\\\"a\\\"\",\"\\\"b c\\\"\"]},"
+                + "\"economy.player>xp,online\":{\"xp\":\"-5\",\"online\":\"true\"}}"));
+            Assert.That(report.Clean);
+        }
+
+        [Test]
+        public void TextSavePassesThroughAndOtherFormsAreRefused()
+        {
+            _b.AddRange(Encoding.ASCII.GetBytes("SiiNunit\n{\nplayer : me {\n xp: 7\n}\n}\n"));
+            Assert.That(Read(Save(), "player.xp", out var report), Is.EqualTo("{\"player.xp\":\"7\"}"));
+            Assert.That(report, Is.Null);
+
+            _b.Clear(); _b.AddRange(Encoding.ASCII.GetBytes("ZZZZ0000"));
+            Assert.Throws<InvalidDataException>(() => Decryptor.Decrypt(Save(), out report, true));
+        }
+    }
+}
