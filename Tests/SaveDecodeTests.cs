@@ -61,6 +61,21 @@ namespace Tests
         }
 
         [Test]
+        public void UnknownTypeIsReportedAndTheUnitsAroundItStillRead()
+        {
+            _b.AddRange(Encoding.ASCII.GetBytes("BSII")); U32(2);
+            Def(3, "truck", (37, "odometer"), (71, "mystery"), (1, "plate"));
+            for (int i = 0; i < 6; i++) { U32(3); Id("truck", "t" + i); U32((uint)(1000 + i)); U32(0xABCD); Str("P" + i); }
+
+            var json = Read(Save(), "truck.odometer,plate", out var report);
+
+            Assert.That(json, Is.EqualTo("{\"truck.odometer,plate\":{\"odometer\":\"1000\",\"plate\":\"\\\"P0\\\"\"}}"));
+            Assert.That(report.Clean, Is.False);
+            Assert.That(report.UnknownTypes.Single().Type, Is.EqualTo(71));
+            Assert.That(report.UnknownTypes.Single().Field, Is.EqualTo("mystery"));
+        }
+
+        [Test]
         public void TextSavePassesThroughAndOtherFormsAreRefused()
         {
             _b.AddRange(Encoding.ASCII.GetBytes("SiiNunit\n{\nplayer : me {\n xp: 7\n}\n}\n"));
