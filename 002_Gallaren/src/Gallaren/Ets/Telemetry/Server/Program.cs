@@ -1,10 +1,13 @@
 /*
  * The program's start: runs the setup steps not yet done, loads the settings, creates the pairing and device services and opens the
- * main window, which shows the pairing code and the linked devices.
+ * main window, which shows the pairing code and the linked devices. The local server the phone
+ * pings runs on CloudConfig.Port while the window is open; voice prompts play through WASAPI on
+ * Windows and through the WAV-writing stand-in elsewhere.
  */
 using System;
 using System.Windows.Forms;
 using log4net;
+using Gallaren.Ets.Telemetry.Server.Controllers;
 using Gallaren.Ets.Telemetry.Server.Helpers;
 using Gallaren.Ets.Telemetry.Server.Properties;
 using Gallaren.Ets.Telemetry.Server.Services;
@@ -37,7 +40,13 @@ namespace Gallaren.Ets.Telemetry.Server
             var devices = new LinkedDeviceStore(settings);
             var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port,
                 () => new string[0], PairingTtl);
-            Application.Run(new MainForm(pairing, devices));
+            IVoiceAudio audio = Environment.OSVersion.Platform == PlatformID.Win32NT ? new WasapiVoiceAudio() : (IVoiceAudio)new WavVoiceAudio();
+            var voice = new VoiceEndpoints(devices, new VoiceCache(VoiceCache.DefaultRoot), audio);
+            using (var server = new LocalServer(CloudConfig.Port, devices, pairing, voice))
+            {
+                server.Start();
+                Application.Run(new MainForm(pairing, devices));
+            }
         }
 
         // A failed step is logged and the start goes on.
