@@ -113,10 +113,11 @@ namespace SCSSdkClient
                 view.Write(0, 2u);
                 view.Write(8, (uint)entries.Count);
                 view.Write(16, (long?)events["session"] ?? 0);
-                for (int i = 0; i < entries.Count && i < 512; i++)
+                // Only the newest 512 fit the ring; entry i is sequence number i + 1.
+                for (int i = Math.Max(0, entries.Count - 512); i < entries.Count; i++)
                 {
-                    var e = entries[entries.Count - Math.Min(entries.Count, 512) + i];
-                    uint seq = (uint)(entries.Count - Math.Min(entries.Count, 512) + i + 1);
+                    var e = entries[i];
+                    uint seq = (uint)(i + 1);
                     long at = 32 + (seq - 1) % 512 * 2_760L;
                     var attributes = ((JObject)e["attributes"] ?? new JObject()).Properties().Take(24).ToList();
                     view.Write(at, seq);

@@ -4,14 +4,13 @@
  *   GET  /telemetry       the current sample, plus what the request's X-TSGPS-* headers ask for
  *   POST /pair            { device_id, device_name, proof, nonce } -> { pc_id, env }, env sealed
  *                         with the pairing secret and holding { key }, the device's link key
- *   POST /unlink          { device_id, proof, nonce }
+ *   POST /unlink          { proof, nonce }, for the device the header names
  *   POST /voice/hello, /voice/clips, /voice/play, /voice/stop, /voice/effect   (VoiceEndpoints)
  * Every route but /pair needs the X-TSGPS-Device header to name a linked device, which it touches
  * as seen by relay or directly; anything else gets 403 not_linked. A poll thread feeds the game's
  * log to GameLogFilter and polls FileLines.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -202,8 +201,9 @@ namespace Gallaren.Ets.Telemetry.Server
                 stream.Position = _logRead;
                 var bytes = new byte[stream.Length - _logRead];
                 int read = stream.Read(bytes, 0, bytes.Length);
-                int end = Array.LastIndexOf(bytes, (byte)'\n', Math.Max(read - 1, 0));
-                if (read == 0 || end < 0) return;
+                if (read == 0) return;
+                int end = Array.LastIndexOf(bytes, (byte)'\n', read - 1);
+                if (end < 0) return;
                 _logRead += end + 1;
                 GameLogFilter.Add(Encoding.UTF8.GetString(bytes, 0, end + 1)
                     .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries));
