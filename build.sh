@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds the program and its tests, then runs the tests under mono.
+# Builds the program and its tests, then runs the tests under mono with a fresh, empty $HOME.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Tests/Tests.csproj -nologo -v q
 runner=$(ls ~/.nuget/packages/nunit.consolerunner/3.22.0/tools/nunit3-console.exe)
-MONO_IOMAP=all mono "$runner" Tests/bin/Debug/net48/Tests.dll --noresult --labels=Off --inprocess
+HOME=$(mktemp -d) MONO_IOMAP=all mono "$runner" Tests/bin/Debug/net48/Tests.dll --noresult --labels=Off --inprocess

@@ -83,6 +83,8 @@ namespace SCSSdkClient
         }
 
         private static MemoryMappedViewAccessor _busJob, _events;
+        // Held for the process's life: a collected map would take its name with it.
+        private static readonly List<MemoryMappedFile> Maps = new List<MemoryMappedFile>();
 
         private static void WriteBlocks(SCSTelemetry sample)
         {
@@ -138,7 +140,9 @@ namespace SCSSdkClient
 
         private static MemoryMappedViewAccessor Open(string name, int size)
         {
-            return MemoryMappedFile.CreateOrOpen(name, size, MemoryMappedFileAccess.ReadWrite).CreateViewAccessor(0, size);
+            var map = MemoryMappedFile.CreateOrOpen(name, size, MemoryMappedFileAccess.ReadWrite);
+            Maps.Add(map);
+            return map.CreateViewAccessor(0, size);
         }
 
         // Zero-padded UTF-8, cut to fit.

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using Gallaren.Ets.Telemetry.Server;
+using Gallaren.Ets.Telemetry.Server.Controllers;
+using Gallaren.Ets.Telemetry.Server.Properties;
+using Gallaren.Ets.Telemetry.Server.Services;
+using Newtonsoft.Json.Linq;
+using NUnit.Framework;
+
+namespace Tests
+{
+    // The local server on a free port, with the sample home of run.sh copied into the Documents
+    // folder (build.sh gives the tests a fresh $HOME), the sample telemetry file beside the tests
+    // and the game stand-in running.
+    public class LocalServerTests
+    {
+        LinkedDeviceStore _devices;
+        LocalServer _server;
+        HttpClient _http;
+        string _home;
+        System.Diagnostics.Process _game;
+
+        [OneTimeSetUp]
+        public void Start()
+        {
+            var sample = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../sample"));
+            _home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(_home, file.Substring(sample.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to, true);
+            }
+            _game = System.Diagnostics.Process.Start(Path.Combine(sample, "../stubs/eurotrucks2"));
+            File.Copy(Path.Combine(_home, "telemetry-sample.json"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telemetry-sample.json"), true);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            _devices = new LinkedDeviceStore(Settings.Default);
+            var pairing = new PairingSessionService("http://localhost:1", Settings.Default.PcId, port, () => new string[0], TimeSpan.FromMinutes(1));
+            _server = new LocalServer(port, _devices, pairing, new VoiceEndpoints(_devices, new VoiceCache(Path.Combine(_home, "voice")), null));
+            _server.Start();
+            _http = new HttpClient { BaseAddress = new Uri("http://localhost:" + port) };
+        }
+
+        [OneTimeTearDown]
+        public void Stop()
+        {
+            _server.Dispose();
+            _game.Kill();
+        }
+
+        HttpResponseMessage Get(string device, params string[] headers)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/telemetry");
+            if (device != null) request.Headers.Add(LocalServer.DeviceHeader, device);
+            for (int i = 0; i < headers.Length; i += 2) request.Headers.Add(headers[i], headers[i + 1]);
+            return _http.SendAsync(request).Result;
+        }
+
+        JObject Until(Func<JObject, bool> done, params string[] headers)
+        {
+            JObject answer = null;
+            for (int i = 0; i < 50 && (answer == null || !done(answer)); i++, Thread.Sleep(200))
+                answer = JObject.Parse(Get("phone-ping", headers).Content.ReadAsStringAsync().Result);
+            return answer;
+        }
+
+        [Test]
+        public void PingCarriesTheSampleSaveValuesNewLogLinesEventsAndBusJob()
+        {
+            _devices.Link("phone-ping", "Ping", "direct");
+            string[] headers =
+            {
+                "X-TSGPS-Profile", "local/447269766572",
+                "X-TSGPS-Save", "bank.money_account;vehicle.odometer",
+                "X-TSGPS-Log", Uri.EscapeDataString("^\\d.*Delivered"),
+                "X-TSGPS-Events-Seen", "42:0",
+            };
+            var first = Until(a => a["save"]?["Values"] != null, headers);
+
+            Assert.That((string)first["telemetry"]["truck"]["model"], Is.EqualTo("R 2016"));
+            Assert.That(first["save"]["Values"]["bank.money_account"], Is.Not.Null);
+            Assert.That(first["save"]["Values"]["vehicle.odometer"], Is.Not.Null);
+            Assert.That(((JArray)first["events"]["Entries"]).Count, Is.EqualTo(2));
+            Assert.That((string)first["bus_job"]["Id"], Is.EqualTo("bus.berlin_praha"));
+            Assert.That(_devices.Get("phone-ping").LastMethod, Is.EqualTo("direct"));
+
+            File.AppendAllText(Path.Combine(_home, "Euro Truck Simulator 2", "game.log.txt"), "00:09:00.000 : Delivered Madeira\n");
+            var later = Until(a => a["log"]?["Lines"]?.ToString().Contains("Delivered Madeira") == true, headers);
+            Assert.That(later["log"]["Lines"].ToString(), Does.Contain("Delivered Madeira"));
+        }
+
+        [Test]
+        public void UnknownAndRemovedDevicesAreRefused()
+        {
+            Assert.That((int)Get(null).StatusCode, Is.EqualTo(403));
+            Assert.That((int)Get("phone-nobody").StatusCode, Is.EqualTo(403));
+            _devices.Link("phone-gone", "Gone", "direct");
+            Assert.That((int)Get("phone-gone").StatusCode, Is.EqualTo(200));
+            _devices.Remove("phone-gone");
+            Assert.That((int)Get("phone-gone").StatusCode, Is.EqualTo(403));
+        }
+    }
+}
