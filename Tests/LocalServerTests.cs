@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Test]
-        public void PingCarriesTheSampleSaveValuesNewLogLinesEventsAndBusJob()
+        public void PingCarriesTheStampedSampleSaveSnapshotSaveValuesNewLogLinesEventsAndBusJob()
         {
             _devices.Link("phone-ping", "Ping", "direct");
             string[] headers =
@@ -91,6 +91,9 @@ namespace Tests
             Assert.That(first["save"]["Values"]["vehicle.odometer"], Is.Not.Null);
             Assert.That(((JArray)first["events"]["Entries"]).Count, Is.EqualTo(2));
             Assert.That((string)first["bus_job"]["Id"], Is.EqualTo("bus.berlin_praha"));
+            Assert.That((string)first["telemetry"]["gat_truck_evidence"]["signature"], Is.EqualTo("brand|scania"));
+            Assert.That((string)first["save_snapshot"]["job_kind"], Is.EqualTo("freight_market"));
+            Assert.That((string)first["save_snapshot"]["status"], Does.StartWith("snapshot_"));
             Assert.That(_devices.Get("phone-ping").LastMethod, Is.EqualTo("direct"));
 
             File.AppendAllText(Path.Combine(_home, "Euro Truck Simulator 2", "game.log.txt"), "00:09:00.000 : Delivered Madeira\n");

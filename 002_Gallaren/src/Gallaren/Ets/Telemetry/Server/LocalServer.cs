@@ -1,7 +1,8 @@
 /*
  * The local server the phone pings, directly on the LAN or through a relay tunnel's loopback
  * streams: the framework's HttpListener on http://+:{port}/. Every answer is JSON.
- *   GET  /telemetry       the current sample, plus what the request's X-TSGPS-* headers ask for
+ *   GET  /telemetry       the current sample with its truck evidence and save snapshot, plus what
+ *                         the request's X-TSGPS-* headers ask for
  *   POST /pair            { device_id, device_name, proof, nonce } -> { pc_id, env }, env sealed
  *                         with the pairing secret and holding { key }, the device's link key
  *   POST /unlink          { proof, nonce }, for the device the header names
@@ -26,6 +27,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SCSSdkClient;
 using SCSSdkClient.Object;
+using TalvaFen;
 
 namespace Gallaren.Ets.Telemetry.Server
 {
@@ -37,6 +39,8 @@ namespace Gallaren.Ets.Telemetry.Server
 
         static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         static readonly JsonSerializerSettings AnswerSettings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+
+        static readonly SaveGameReader SaveSnapshots = new SaveGameReader();
 
         readonly HttpListener _listener = new HttpListener();
         readonly LinkedDeviceStore _devices;
@@ -141,18 +145,31 @@ namespace Gallaren.Ets.Telemetry.Server
             });
         }
 
+        // The current sample as the phone and the Dash Natal window get it, its truck evidence stamped in.
+        public static JObject CurrentSample() => Stamped(ScsTelemetryDataReader.Instance.Sample(TimeSpan.FromMilliseconds(100)));
+
+        static JObject Stamped(SCSTelemetry sample)
+        {
+            if (sample == null) return null;
+            var telemetry = TelemetryCanonical.ParseObject(JsonConvert.SerializeObject(sample));
+            TruckModelEvidence.Stamp(telemetry);
+            return telemetry;
+        }
+
         static VoiceReply Telemetry(AppRequest ask)
         {
             var sample = ScsTelemetryDataReader.Instance.Sample(TimeSpan.FromMilliseconds(100));
             if (sample == null) return VoiceReply.Error(503, "no_telemetry");
             string game = GameOf(sample);
+            var telemetry = Stamped(sample);
 
             SaveWatcher.Asked(ask, SaveDir(ask, game));
             GameLogFilter.Asked(ask);
             FileLines.Asked(ask);
             return VoiceReply.Ok(new
             {
-                telemetry = JObject.FromObject(sample),
+                telemetry,
+                save_snapshot = SaveSnapshots.ReadAsync(telemetry).Result,
                 save = SaveWatcher.ReadFor(ask),
                 save_failed = SaveWatcher.FailedReadFor(ask),
                 log = GameLogFilter.LinesFor(ask),

@@ -1,18 +1,21 @@
 /*
  * The program's start: runs the setup steps not yet done, loads the settings, creates the pairing and device services and opens the
- * main window, which shows the pairing code and the linked devices. The local server the phone
+ * main window, which shows the pairing code and the linked devices, with the Dash Natal window beside it on the current sample. The local server the phone
  * pings runs on CloudConfig.Port while the window is open; voice prompts play through WASAPI on
  * Windows and through the WAV-writing stand-in elsewhere.
  */
 using System;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using log4net;
 using Gallaren.Ets.Telemetry.Server.Controllers;
+using Gallaren.Ets.Telemetry.Server.Data;
 using Gallaren.Ets.Telemetry.Server.Helpers;
 using Gallaren.Ets.Telemetry.Server.Properties;
 using Gallaren.Ets.Telemetry.Server.Services;
 using Gallaren.Ets.Telemetry.Server.Setup;
 using Gallaren.Ets.Telemetry.Server.Ui;
+using TalvaFen;
 
 namespace Gallaren.Ets.Telemetry.Server
 {
@@ -45,6 +48,7 @@ namespace Gallaren.Ets.Telemetry.Server
             using (var server = new LocalServer(CloudConfig.Port, devices, pairing, voice))
             {
                 server.Start();
+                new ChristmasDashboard(() => Task.FromResult(LocalServer.CurrentSample()), SteamPersona.GetName).Show();
                 Application.Run(new MainForm(pairing, devices));
             }
         }
