@@ -84,7 +84,7 @@ namespace Tests
                 "X-TSGPS-Log", Uri.EscapeDataString("^\\d.*Delivered"),
                 "X-TSGPS-Events-Seen", "42:0",
             };
-            var first = Until(a => a["save"]?["Values"] != null, headers);
+            var first = Until(a => a["save"]?["Values"] != null && a["save_snapshot"]?["job_kind"] != null, headers);
 
             Assert.That((string)first["telemetry"]["truck"]["model"], Is.EqualTo("R 2016"));
             Assert.That(first["save"]["Values"]["bank.money_account"], Is.Not.Null);

@@ -1,10 +1,12 @@
 /*
  * The program's start: runs the setup steps not yet done, loads the settings, creates the pairing and device services and opens the
  * main window, which shows the pairing code and the linked devices, with the Dash Natal window beside it on the current sample. The local server the phone
- * pings runs on CloudConfig.Port while the window is open; voice prompts play through WASAPI on
+ * pings runs on CloudConfig.Port while the window is open, and the presence client keeps the PC
+ * reachable through the cloud's hub, relays and standby line; voice prompts play through WASAPI on
  * Windows and through the WAV-writing stand-in elsewhere.
  */
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using log4net;
@@ -41,15 +43,17 @@ namespace Gallaren.Ets.Telemetry.Server
             foreach (var step in SetupManager.Steps) RunStep(step);
 
             var devices = new LinkedDeviceStore(settings);
-            var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port,
-                () => new string[0], PairingTtl);
+            Func<IReadOnlyList<string>> candidates = () => new string[0];
+            var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port, candidates, PairingTtl);
             IVoiceAudio audio = Environment.OSVersion.Platform == PlatformID.Win32NT ? new WasapiVoiceAudio() : (IVoiceAudio)new WavVoiceAudio();
             var voice = new VoiceEndpoints(devices, new VoiceCache(VoiceCache.DefaultRoot), audio);
             using (var server = new LocalServer(CloudConfig.Port, devices, pairing, voice))
+            using (var presence = new PresenceClient(CloudConfig.ApiBaseUrl, settings, devices, pairing, candidates, CloudConfig.Port))
             {
                 server.Start();
+                presence.SetWanted(true);
                 new ChristmasDashboard(() => Task.FromResult(LocalServer.CurrentSample()), SteamPersona.GetName).Show();
-                Application.Run(new MainForm(pairing, devices));
+                Application.Run(new MainForm(pairing, devices, presence));
             }
         }
 

@@ -50,7 +50,7 @@ namespace Gallaren.Ets.Telemetry.Server.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         public StandbyPolicy StandbyPolicy {
-            get { return ((StandbyPolicy)(this["StandbyPolicy"])); }
+            get { return (StandbyPolicy)(this["StandbyPolicy"] ?? (this["StandbyPolicy"] = new StandbyPolicy())); }
             set { this["StandbyPolicy"] = value; }
         }
     }

@@ -549,7 +549,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 var key = pairing ? _pairing.LiveSecret : _devices.GetKey(deviceId);
                 var relayUrl = await RelayForAnswer();
                 var answer = HandshakeResponder.Answer(key, _candidates(), relayUrl, nonceA, env);
-                Log.InfoFormat("Handshake from device {0}... (pairing: {1}): {2}", deviceId.Substring(0, 8), pairing, answer.Ok ? "accepted" : "rejected");
+                Log.InfoFormat("Handshake from device {0}... (pairing: {1}): {2}", deviceId.Substring(0, Math.Min(8, deviceId.Length)), pairing, answer.Ok ? "accepted" : "rejected");
                 // A rejected answer is sent with an empty relay URL.
                 var ticket = await reply(answer, answer.Ok ? relayUrl : "");
                 // Every handshake also triggers a refresh if the relay measurement is stale.

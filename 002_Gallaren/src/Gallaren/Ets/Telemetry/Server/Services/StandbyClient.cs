@@ -300,16 +300,18 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 catch (Exception ex)
                 {
                     socket.Dispose();
+                    // Read once: StatusOf disposes the response it reads.
+                    int status = StatusOf(ex);
                     // A relay that refuses the token is counted rather than
                     // logged.
-                    if (StatusOf(ex) == (int) HttpStatusCode.Unauthorized)
+                    if (status == (int) HttpStatusCode.Unauthorized)
                     {
                         refused++;
                         continue;
                     }
 
                     if (!cancel.IsCancellationRequested)
-                        Log.InfoFormat("Standby on {0} failed ({1})", relay, StatusOf(ex) > 0 ? StatusOf(ex).ToString() : ex.Message);
+                        Log.InfoFormat("Standby on {0} failed ({1})", relay, status > 0 ? status.ToString() : ex.Message);
                     continue;
                 }
 

@@ -1,16 +1,18 @@
 /*
  * The main window: the pairing panel beside the linked devices card, in the dark theme, with the
- * card's tooltip above both. The card is refreshed every second.
+ * card's tooltip above both. Every second the card is refreshed with the tunnels' throughput and
+ * the standby line is told whether the game runs and whether this window is in front.
  */
 using System.Drawing;
 using System.Windows.Forms;
+using Gallaren.Ets.Telemetry.Server.Helpers;
 using Gallaren.Ets.Telemetry.Server.Services;
 
 namespace Gallaren.Ets.Telemetry.Server.Ui
 {
     public sealed class MainForm : Form
     {
-        public MainForm(PairingSessionService pairing, LinkedDeviceStore devices)
+        public MainForm(PairingSessionService pairing, LinkedDeviceStore devices, PresenceClient presence)
         {
             Text = "Gallaren Telemetry Server";
             BackColor = DarkTheme.Window;
@@ -27,7 +29,11 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
             tooltip.BringToFront();
 
             var timer = new Timer { Interval = 1000 };
-            timer.Tick += (s, e) => card.Update(devices.Sorted(), null);
+            timer.Tick += (s, e) =>
+            {
+                card.Update(devices.Sorted(), presence.SampleThroughput());
+                presence.UpdateStandby(true, Ets2ProcessHelper.IsEts2Running, ActiveForm == this ? WindowPresence.Front : WindowPresence.Background);
+            };
             timer.Start();
             Shown += (s, e) => card.Update(devices.Sorted(), null);
             FormClosed += (s, e) => { timer.Dispose(); pairing.Cancel(); };
