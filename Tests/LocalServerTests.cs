@@ -14,7 +14,8 @@ using NUnit.Framework;
 namespace Tests
 {
     // The local server on a free port, with the sample home of run.sh copied into the Documents
-    // folder (build.sh gives the tests a fresh $HOME), the sample telemetry file beside the tests
+    // folder (build.sh gives the tests a fresh $HOME), the sample telemetry file beside the tests (the
+    // build copies it)
     // and the game stand-in running.
     public class LocalServerTests
     {
@@ -36,7 +37,6 @@ namespace Tests
                 File.Copy(file, to, true);
             }
             _game = System.Diagnostics.Process.Start(Path.Combine(sample, "../stubs/eurotrucks2"));
-            File.Copy(Path.Combine(_home, "telemetry-sample.json"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telemetry-sample.json"), true);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
