@@ -14,9 +14,8 @@ using NUnit.Framework;
 namespace Tests
 {
     // The local server on a free port, with the sample home of run.sh copied into the Documents
-    // folder (build.sh gives the tests a fresh $HOME), the sample telemetry file beside the tests (the
-    // build copies it)
-    // and the game stand-in running.
+    // folder (build.sh gives the tests a fresh $HOME), the sample telemetry file the build puts
+    // beside the tests and the game stand-in running.
     public class LocalServerTests
     {
         LinkedDeviceStore _devices;
