@@ -31,7 +31,7 @@ namespace Tests
         LocalServer _server;
         PresenceClient _presence;
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

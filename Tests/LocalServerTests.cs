@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using Gallaren.Ets.Telemetry.Server;
 using Gallaren.Ets.Telemetry.Server.Controllers;
@@ -37,10 +35,7 @@ namespace Tests
             }
             _game = System.Diagnostics.Process.Start(Path.Combine(sample, "../stubs/eurotrucks2"));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = CloudLinkTests.FreePort();
 
             _devices = new LinkedDeviceStore(Settings.Default);
             var pairing = new PairingSessionService("http://localhost:1", Settings.Default.PcId, port, () => new string[0], TimeSpan.FromMinutes(1));

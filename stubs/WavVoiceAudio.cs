@@ -32,7 +32,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 _pcm = pcm;
                 _rate = sampleRate;
                 _playing = Stopwatch.StartNew();
-                Write("prompt-" + reqId, pcm, pcm.Length, sampleRate);
+                Write("prompt-" + reqId, pcm, sampleRate);
             }
         }
 
@@ -48,23 +48,23 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 Array.Copy(_pcm, cut, cut.Length);
                 for (int i = 0; i < fade; i++)
                     cut[played + i] = (short)(cut[played + i] * (fade - i) / fade);
-                Write("prompt-" + _reqId, cut, cut.Length, _rate);
+                Write("prompt-" + _reqId, cut, _rate);
                 _pcm = null;
             }
         }
 
         public void PlayEffect(short[] pcm, int sampleRate)
         {
-            Write("effect-" + Interlocked.Increment(ref _effects), pcm, pcm.Length, sampleRate);
+            Write("effect-" + Interlocked.Increment(ref _effects), pcm, sampleRate);
         }
 
-        private static void Write(string name, short[] pcm, int count, int sampleRate)
+        private static void Write(string name, short[] pcm, int sampleRate)
         {
             Directory.CreateDirectory(Folder);
             using (var writer = new BinaryWriter(File.Create(Path.Combine(Folder, name + ".wav"))))
             {
                 writer.Write("RIFF".ToCharArray());
-                writer.Write(36 + count * 2);
+                writer.Write(36 + pcm.Length * 2);
                 writer.Write("WAVEfmt ".ToCharArray());
                 writer.Write(16);
                 writer.Write((short)1);
@@ -74,8 +74,8 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 writer.Write((short)2);
                 writer.Write((short)16);
                 writer.Write("data".ToCharArray());
-                writer.Write(count * 2);
-                for (int i = 0; i < count; i++) writer.Write(pcm[i]);
+                writer.Write(pcm.Length * 2);
+                foreach (short sample in pcm) writer.Write(sample);
             }
         }
     }
