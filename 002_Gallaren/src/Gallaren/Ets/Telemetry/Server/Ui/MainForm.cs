@@ -35,7 +35,7 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                 presence.UpdateStandby(true, Ets2ProcessHelper.IsEts2Running, ActiveForm == this ? WindowPresence.Front : WindowPresence.Background);
             };
             timer.Start();
-            Shown += (s, e) => card.Update(devices.Sorted(), null);
+            Shown += (s, e) => card.Update(devices.Sorted(), presence.SampleThroughput());
             FormClosed += (s, e) => { timer.Dispose(); pairing.Cancel(); };
         }
     }
