@@ -96,6 +96,35 @@ namespace Tests
         }
 
         [Test]
+        public void AskedLogFileGivesItsMatchingLinesThenAppendedOnesThenANewSessionWhenReplaced()
+        {
+            _devices.Link("phone-ping", "Ping", "direct");
+            var log = Path.Combine(_home, "Euro Truck Simulator 2", "logs", "run_" + _game.Id + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(log));
+            File.WriteAllText(log, "alpha one\nbeta two\nalpha three\n");
+            var ask = new[] { "X-TSGPS-Files", "run|" + Uri.EscapeDataString("{gameDocuments}/logs/run_{gamePid}.log") + "|alpha" };
+            Func<JObject, string> lines = a => string.Join(",", a["files"]?["run"]?["Lines"] ?? new JArray());
+
+            var first = Until(a => lines(a) == "alpha one,alpha three", ask);
+            Assert.That(lines(first), Is.EqualTo("alpha one,alpha three"));
+            Assert.That((bool)first["files"]["run"]["Exists"]);
+            int session = (int)first["files"]["run"]["Session"];
+
+            File.AppendAllText(log, "alpha four\n");
+            var seen = new[] { ask[0], ask[1], "X-TSGPS-Files-Seen", "run:" + session + ":" + first["files"]["run"]["Next"] };
+            var later = Until(a => lines(a) == "alpha four", seen);
+            Assert.That(lines(later), Is.EqualTo("alpha four"));
+            Assert.That((int)later["files"]["run"]["Session"], Is.EqualTo(session));
+
+            // Longer than the old file, so only its identity tells the two apart.
+            File.Delete(log);
+            File.WriteAllText(log, "alpha five, in a new file written under the same name\n");
+            var replaced = Until(a => lines(a).StartsWith("alpha five"), seen);
+            Assert.That(lines(replaced), Is.EqualTo("alpha five, in a new file written under the same name"));
+            Assert.That((int)replaced["files"]["run"]["Session"], Is.Not.EqualTo(session));
+        }
+
+        [Test]
         public void UnknownAndRemovedDevicesAreRefused()
         {
             Assert.That((int)Get(null).StatusCode, Is.EqualTo(403));

@@ -7,6 +7,10 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using log4net;
@@ -43,7 +47,12 @@ namespace Gallaren.Ets.Telemetry.Server
             foreach (var step in SetupManager.Steps) RunStep(step);
 
             var devices = new LinkedDeviceStore(settings);
-            Func<IReadOnlyList<string>> candidates = () => new string[0];
+            // This machine's IPv4 addresses on the network, read again for each code and handshake.
+            Func<IReadOnlyList<string>> candidates = () => NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))
+                .Select(a => a.Address.ToString()).ToList();
             var pairing = new PairingSessionService(CloudConfig.ApiBaseUrl, settings.PcId, CloudConfig.Port, candidates, PairingTtl);
             IVoiceAudio audio = Environment.OSVersion.Platform == PlatformID.Win32NT ? new WasapiVoiceAudio() : (IVoiceAudio)new WavVoiceAudio();
             var voice = new VoiceEndpoints(devices, new VoiceCache(VoiceCache.DefaultRoot), audio);

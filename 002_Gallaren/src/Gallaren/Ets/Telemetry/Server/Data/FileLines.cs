@@ -133,9 +133,9 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 			if (root == null || pid <= 0)
 				return null;
 			var folder = root == "{temp}" ? Path.GetTempPath() : GameProfileScanner.GetDocumentsRoot(game);
-			// Normalised to end in exactly one backslash, so the prefix test below cannot pass for
+			// Normalised to end in exactly one separator, so the prefix test below cannot pass for
 			// a sibling folder such as "Temp2" beside "Temp".
-			folder = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+			folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			// For example "{temp}/game_{gamePid}.log" with pid 4321 becomes the temp folder plus
 			// "game_4321.log"; GetFullPath folds any "." or ".." steps before the check.
 			var path = Path.GetFullPath(folder + template.Substring(root.Length).TrimStart('/', '\\').Replace(PidPlaceholder, pid.ToString(CultureInfo.InvariantCulture)));
