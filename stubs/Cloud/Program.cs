@@ -278,7 +278,7 @@ sealed class Phone : IAsyncDisposable
             if (status != 200) { Console.Error.WriteLine("pairing refused: " + status + " " + body); return 1; }
             var linked = JsonNode.Parse(Crypto.OpenEnvelope(secret, (string)JsonNode.Parse(body)["env"]));
             File.WriteAllText(StatePath, JsonSerializer.Serialize(new { pcId, deviceId, name, key = (string)linked["key"] }));
-            Console.WriteLine("paired with " + inner["name"] + " as " + deviceId);
+            Console.WriteLine("paired with " + inner["name"] + " (candidates " + inner["candidates"].ToJsonString() + ", port " + inner["port"] + ") as " + deviceId);
             return 0;
         }
         if (args[1] == "send" && args.Length > 3)
