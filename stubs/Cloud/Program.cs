@@ -262,7 +262,7 @@ sealed class Phone : IAsyncDisposable
     {
         if (args[1] == "pair" && args.Length > 2)
         {
-            string code = args[2].ToUpperInvariant(), name = args.Length > 3 ? args[3] : "Phone script";
+            string code = args[2].ToUpperInvariant().Replace("-", ""), name = args.Length > 3 ? args[3] : "Phone script";
             var session = JsonNode.Parse(await Http.GetStringAsync(CloudUrl + "/api/pair/sessions/" + Crypto.ToHex(Crypto.Sha256(Utf8(code)))));
             var k = Crypto.Hkdf(Utf8(code), Crypto.FromBase64Url((string)session["salt"]), Crypto.PairInfo, 32);
             var inner = JsonNode.Parse(Crypto.OpenEnvelope(k, (string)session["blob"]));
