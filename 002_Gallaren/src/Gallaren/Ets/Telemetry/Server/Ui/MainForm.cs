@@ -3,6 +3,7 @@
  * card's tooltip above both. Every second the card is refreshed with the tunnels' throughput and
  * the standby line is told whether the game runs and whether this window is in front.
  */
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Gallaren.Ets.Telemetry.Server.Helpers;
@@ -28,14 +29,16 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
             Controls.Add(card);
             tooltip.BringToFront();
 
+            // The card is shown and refreshed the same way.
+            Action refresh = () => card.Update(devices.Sorted(), presence.SampleThroughput());
             var timer = new Timer { Interval = 1000 };
             timer.Tick += (s, e) =>
             {
-                card.Update(devices.Sorted(), presence.SampleThroughput());
+                refresh();
                 presence.UpdateStandby(true, Ets2ProcessHelper.IsEts2Running, ActiveForm == this ? WindowPresence.Front : WindowPresence.Background);
             };
             timer.Start();
-            Shown += (s, e) => card.Update(devices.Sorted(), presence.SampleThroughput());
+            Shown += (s, e) => refresh();
             FormClosed += (s, e) => { timer.Dispose(); pairing.Cancel(); };
         }
     }
