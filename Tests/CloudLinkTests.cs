@@ -121,6 +121,7 @@ namespace Tests
                 Assert.That((int)Pair(Proof(new byte[32], "lan-phone", nonce)).StatusCode, Is.EqualTo(403));
                 var ok = Pair(Proof(secret, "lan-phone", nonce));
                 Assert.That((int)ok.StatusCode, Is.EqualTo(200));
+                Assert.That(_pairing.State, Is.EqualTo(PairingState.Done));
                 var env = (string)JObject.Parse(ok.Content.ReadAsStringAsync().Result)["env"];
                 var key = Crypto.FromBase64Url((string)JObject.Parse(Crypto.OpenEnvelope(secret, env))["key"]);
                 Assert.That(_devices.GetKey("lan-phone"), Is.EqualTo(key));

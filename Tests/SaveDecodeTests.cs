@@ -76,6 +76,31 @@ namespace Tests
         }
 
         [Test]
+        public void BlocksAfterAnUnreadableSpanOrAFieldlessDefinitionAreRead()
+        {
+            _b.AddRange(Encoding.ASCII.GetBytes("BSII")); U32(2);
+            Def(2, "player", (37, "xp"), (53, "online"));
+            _b.AddRange(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            U32(2); Id("player", "me"); U32(7); _b.Add(1);
+            Def(4, "marker");
+            U32(4); Id("marker", "m");
+            U32(2); Id("player", "you"); U32(8); _b.Add(1);
+
+            Assert.That(Read(Save(), "player.xp", out var report), Is.EqualTo("{\"player.xp\":\"7\"}"));
+            Assert.That(report.SkippedBytes, Is.EqualTo(5));
+
+            _b.Clear(); _b.AddRange(Encoding.ASCII.GetBytes("BSII")); U32(2);
+            Def(3, "truck", (71, "mystery"), (37, "odometer"));
+            U32(3); Id("truck", "t0"); _b.AddRange(new byte[8]); U32(1000);
+            Def(4, "marker");
+            U32(4); Id("marker", "m");
+            for (int i = 1; i < 4; i++) { U32(3); Id("truck", "t" + i); _b.AddRange(new byte[8]); U32((uint)(1000 + i)); }
+
+            Assert.That(Read(Save(), "truck.odometer", out report), Is.EqualTo("{\"truck.odometer\":\"1000\"}"));
+            Assert.That(report.SkippedSpans, Is.EqualTo(0));
+        }
+
+        [Test]
         public void TextSavePassesThroughAndOtherFormsAreRefused()
         {
             _b.AddRange(Encoding.ASCII.GetBytes("SiiNunit\n{\nplayer : me {\n xp: 7\n}\n}\n"));

@@ -36,9 +36,9 @@ namespace TalvaFen {
         private JObject data;
         /// <summary>
         /// busy prevents overlapping reads. closing stops a reply that arrives late from touching
-        /// the form after FormClosed.
+        /// the form after FormClosed. moved tells that the last drag moved the window.
         /// </summary>
-        private bool busy, closing, dragging, resizing;
+        private bool busy, closing, dragging, resizing, moved;
         /// <summary>
         /// Client point where a move drag began. It is kept under the pointer while dragging.
         /// </summary>
@@ -478,6 +478,7 @@ namespace TalvaFen {
             } else {
                 drag = e.Location;
                 dragging = true;
+                moved = false;
             }
             // Capture keeps mouse moves coming while the pointer is outside the clipped window.
             Capture = true;
@@ -497,6 +498,7 @@ namespace TalvaFen {
                 // The window moves by the pointer's offset from the press point, so that point
                 // stays under the cursor.
                 Location = new Point(Left + e.X - drag.X, Top + e.Y - drag.Y);
+                moved |= e.Location != drag;
             } else {
                 // With no gesture running, hovering shows the cursor for the edge zone under the
                 // pointer.
@@ -527,8 +529,9 @@ namespace TalvaFen {
         protected override void OnMouseClick(MouseEventArgs e) {
             base.OnMouseClick(e);
             float x = e.X * W / ClientSize.Width, y = e.Y * H / ClientSize.Height;
-            // A single left click on the small bubble next to the photo also opens the picker.
-            if (e.Button == MouseButtons.Left && x >= 130 && x <= 170 && y >= 205 && y <= 248) ChoosePhoto();
+            // A single left click on the small bubble next to the photo also opens the picker,
+            // but not the release of a drag that moved the window.
+            if (e.Button == MouseButtons.Left && !moved && x >= 130 && x <= 170 && y >= 205 && y <= 248) ChoosePhoto();
         }
     }
 }

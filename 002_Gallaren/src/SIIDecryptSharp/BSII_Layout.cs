@@ -607,14 +607,14 @@ namespace SIIDecryptSharp
         {
             // Scans forward a byte at a time. A candidate must read fully with resolved shapes,
             // and Lands must confirm that reading carries on from its end. The value returned is
-            // that block's end, so the block found is counted in the skipped span and is not added
-            // to Blocks.
+            // that block's start, so the block found is read next and only the span before it is
+            // skipped.
             for (int o = start + 1; o < b.Length - 4; o++)
             {
                 uint id = BitConverter.ToUInt32(b, o);
                 if (id != 0 && !defs.ContainsKey(id)) continue;
                 BlockRead r = ReadBlock(o);
-                if ((r.Block != null || r.NewDef != null) && Lands(r.End)) return r.End;
+                if ((r.Block != null || r.NewDef != null) && Lands(r.End)) return o;
             }
             return b.Length;
         }
@@ -704,7 +704,8 @@ namespace SIIDecryptSharp
         }
 
         /*
-         * Follows readings forward through the file without recording anything. Walk lists every way one
+         * Follows readings forward through the file, recording only the definitions not held yet that
+         * it meets. Walk lists every way one
          * block can be read under a hypothesis, splitting unresolved members over the scalars their family
          * still allows. Lands and Chain repeat such steps breadth-first over sets of (offset, hypothesis)
          * states to tell whether a given end keeps reading. Lands backs Resync and reads resolved blocks
@@ -738,6 +739,7 @@ namespace SIIDecryptSharp
                     if (read > 16 || (at == b.Length && !h.Families.Any())) return true;
 
                     BlockRead r = ReadBlock(at);
+                    if (r.NewDef != null && !defs.ContainsKey(r.NewDef.Id)) defs[r.NewDef.Id] = r.NewDef;
                     // Only data blocks and definitions count; the end-of-definitions marker and
                     // blocks read through Walk move the offset without raising the count.
                     if (r.End >= 0) Keep(next, (r.End, h), read + (r.Block != null || r.NewDef != null ? 1 : 0));
@@ -814,12 +816,14 @@ namespace SIIDecryptSharp
             if (o > b.Length - 4) return null;
             uint id = BitConverter.ToUInt32(b, o);
 
-            // A definition needs no hypothesis, so it gives one reading that keeps h; the
-            // definition itself is not recorded.
+            // A definition needs no hypothesis, so it gives one reading that keeps h. One whose id
+            // is not held yet, as Prescan leaves out those with no fields, is added, so the
+            // blocks of its type that follow can be read.
             if (id == 0)
             {
                 BSII_StructDef nd;
                 int e = ReadDef(b, o + 4, out nd);
+                if (nd != null && !defs.ContainsKey(nd.Id)) defs[nd.Id] = nd;
                 return e < 0 ? null
                     : new List<Reading> { new Reading { End = e, H = h } };
             }

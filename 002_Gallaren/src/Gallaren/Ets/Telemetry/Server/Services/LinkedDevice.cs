@@ -22,7 +22,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
         public DateTime Until { get; set; }
     }
 
-    public enum PairingState { Idle, Generating, Active, Expired, Error }
+    public enum PairingState { Idle, Generating, Active, Expired, Error, Done }
 
     // Where the main window is: in front, open behind other windows, or closed to the tray.
     public enum WindowPresence { Front, Background, Absent }

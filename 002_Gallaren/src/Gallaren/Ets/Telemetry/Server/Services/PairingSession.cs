@@ -254,7 +254,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 // Expire or a second proof finds no live session.
                 _expiryTimer?.Dispose();
                 _expiryTimer = null;
-                SetState(PairingState.Idle);
+                SetState(PairingState.Done);
             }
             // session is a local reference, so clearing Current does not affect reading its secret
             // after the lock.

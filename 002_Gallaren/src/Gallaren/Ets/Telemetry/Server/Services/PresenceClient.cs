@@ -251,8 +251,13 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                         if (await RegisterAsync(hub, token))
                         {
                             // Only a registered hub is stored in _hub, so IsConnected and Restart
-                            // never see a hub that is still being set up.
-                            lock (_lock) _hub = hub;
+                            // never see a hub that is still being set up. A Stop made meanwhile has
+                            // cancelled the token, and the hub then goes to the catch to be disposed.
+                            lock (_lock)
+                            {
+                                token.ThrowIfCancellationRequested();
+                                _hub = hub;
+                            }
                             Log.Info("Presence connected");
                             return;
                         }

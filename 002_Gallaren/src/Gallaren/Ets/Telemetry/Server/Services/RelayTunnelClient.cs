@@ -195,7 +195,10 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 }
             }
             catch (Exception) { }
-            CloseStream(streamId, notifyPeer: true);
+            // The id may already name a newer connection, opened after this one was closed.
+            TcpClient current;
+            if (_streams.TryGetValue(streamId, out current) && current == client)
+                CloseStream(streamId, notifyPeer: true);
         }
 
         private void CloseStream(ushort streamId, bool notifyPeer)

@@ -129,8 +129,13 @@ namespace Gallaren.Ets.Telemetry.Server.Services
             }
             catch (Exception)
             {
-                // A corrupt clip: remove it so the next use re-gathers.
-                lock (_lock) File.Delete(ClipPath(deviceId, id));
+                // A corrupt clip: remove it so the next use re-gathers, unless a Store has
+                // replaced it meanwhile.
+                lock (_lock)
+                {
+                    string path = ClipPath(deviceId, id);
+                    if (File.Exists(path) && File.ReadAllBytes(path).SequenceEqual(blob)) File.Delete(path);
+                }
                 return null;
             }
         }

@@ -102,6 +102,13 @@ public sealed class DarkButton : Control, IButtonControl
         Invalidate();
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // A button disposed while busy stops its spinner, which would otherwise keep ticking.
+        if (disposing) _spinner?.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }

@@ -175,6 +175,13 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
             base.OnMouseWheel(e);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The popup is no child control, so it and the list it hosts are disposed here.
+            if (disposing && _popup != null) _popup.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }

@@ -195,9 +195,10 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                 dlg.ClientSize = new Size(width, Math.Max(label.Bottom, mark.Bottom) + 24 + bar.Height);
                 dlg.Controls.AddRange(new Control[] { mark, label, bar });
                 dlg.AcceptButton = buttonList[Math.Min(defaultIndex, buttonList.Count - 1)];
-                // The first Cancel or No button in order becomes the cancel button, else the last
-                // one: for YesNoCancel that is No, for OK it is OK.
-                dlg.CancelButton = (IButtonControl)(buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.Cancel || b.DialogResult == DialogResult.No; })
+                // The Cancel button becomes the cancel button, else the No button, else the last
+                // one: for YesNoCancel that is Cancel, for YesNo it is No, for OK it is OK.
+                dlg.CancelButton = (IButtonControl)(buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.Cancel; })
+                    ?? buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.No; })
                     ?? buttonList[buttonList.Count - 1]);
                 dlg.ActiveControl = (Control)dlg.AcceptButton; // focus the default button
 
