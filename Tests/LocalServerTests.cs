@@ -81,8 +81,8 @@ namespace Tests
             var first = Until(a => a["save"]?["Values"] != null && a["save_snapshot"]?["job_kind"] != null, headers);
 
             Assert.That((string)first["telemetry"]["truck"]["model"], Is.EqualTo("R 2016"));
-            Assert.That(first["save"]["Values"]["bank.money_account"], Is.Not.Null);
-            Assert.That(first["save"]["Values"]["vehicle.odometer"], Is.Not.Null);
+            Assert.That((string)first["save"]["Values"]["bank.money_account"], Is.EqualTo("184230"));
+            Assert.That((string)first["save"]["Values"]["vehicle.odometer"], Is.EqualTo("120345"));
             Assert.That(((JArray)first["events"]["Entries"]).Count, Is.EqualTo(2));
             Assert.That((string)first["bus_job"]["Id"], Is.EqualTo("bus.berlin_praha"));
             Assert.That((string)first["telemetry"]["gat_truck_evidence"]["signature"], Is.EqualTo("brand|scania"));
