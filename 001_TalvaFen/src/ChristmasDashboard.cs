@@ -188,9 +188,9 @@ namespace TalvaFen {
         /// (20,30) gives 0.033 and 0.15, which is left|top. Point (300,190) gives y 0.95, which is
         /// bottom. 0 means the press drags.
         /// </summary>
-        private int ResizeEdge(Point positionn) {
-            float relativeX = (float)positionn.X / Math.Max(1, ClientSize.Width);
-            float relativeY = (float)positionn.Y / Math.Max(1, ClientSize.Height);
+        private int ResizeEdge(Point position) {
+            float relativeX = (float)position.X / Math.Max(1, ClientSize.Width);
+            float relativeY = (float)position.Y / Math.Max(1, ClientSize.Height);
             bool topRows = relativeY <= 0.29f, bottomRows = relativeY >= 0.74f;
             if (relativeX <= 0.09f && topRows) return EdgeLeft | EdgeTop;
             if (relativeX >= 0.91f && topRows) return EdgeRight | EdgeTop;

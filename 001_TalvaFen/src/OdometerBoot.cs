@@ -132,7 +132,7 @@ namespace TalvaFen
         public static TruckModelEvidence Read(JObject raw)
         {
             // A missing or null game flag defaults to false.
-            var explicitEvidence = new TruckModelEvidence
+            var evidence = new TruckModelEvidence
             {
                 Connected = raw?.SelectToken("game.connected")?.Value<bool?>() ?? false,
                 Paused = raw?.SelectToken("game.paused")?.Value<bool?>() ?? false,
@@ -141,16 +141,16 @@ namespace TalvaFen
                 RawId = Text(raw, "truck.id", "truck.unitId", "truck.unit_id", "truck.vehicleId"),
             };
             // The vehicle type is also searched at top-level paths outside the truck object.
-            explicitEvidence.EconomyKey = VehicleEconomyKey.Resolve(
-                explicitEvidence.Make,
-                explicitEvidence.Model,
-                explicitEvidence.RawId,
+            evidence.EconomyKey = VehicleEconomyKey.Resolve(
+                evidence.Make,
+                evidence.Model,
+                evidence.RawId,
                 Text(raw, "truck.vehicle_type", "truck.vehicleType", "truck.type", "vehicle_type", "vehicle.type"));
             // Paused plays no part here, so a connected but paused game can still be identified.
-            explicitEvidence.Identified = explicitEvidence.Connected && explicitEvidence.EconomyKey.Length > 0;
+            evidence.Identified = evidence.Connected && evidence.EconomyKey.Length > 0;
             // An unidentified truck gets an empty signature, not a partial one.
-            explicitEvidence.Signature = explicitEvidence.Identified ? "brand|" + explicitEvidence.EconomyKey : "";
-            return explicitEvidence;
+            evidence.Signature = evidence.Identified ? "brand|" + evidence.EconomyKey : "";
+            return evidence;
         }
 
         public static void Stamp(JObject raw)

@@ -86,7 +86,7 @@ namespace TalvaFen
                 if ((string)result["status"] == "unavailable") return result;
                 if (DateTime.TryParse((string)result.SelectToken("save.game_modified_at"), null, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime modified))
                 {
-                    var age = DateTime.UtcNow - modified.ToUniversalTime(); double seconds = age.TotalSeconds;
+                    double seconds = (DateTime.UtcNow - modified.ToUniversalTime()).TotalSeconds;
                     result["snapshot_age_seconds"] = Math.Max(0, Math.Round(seconds));
                     // For example, a save modified 90 seconds ago gives age 90 and
                     // snapshot_recent, and 200 seconds gives snapshot_stale. A time up to 30
