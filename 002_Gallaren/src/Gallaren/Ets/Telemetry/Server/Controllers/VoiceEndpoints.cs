@@ -122,10 +122,10 @@ namespace Gallaren.Ets.Telemetry.Server.Controllers
 
             // The effect's sounds are cached like any other clip, so a missing one is reported
             // the same way: 409 with the list.
-            var missing = req.Fx == null ? ids : ids.Concat(req.Fx.Used().Select(s => req.Fx.Sounds[s])).ToList();
+            var needed = req.Fx == null ? ids : ids.Concat(req.Fx.Used().Select(s => req.Fx.Sounds[s])).ToList();
 
             ClipSet set;
-            var fail = Resolve(deviceId, missing, out set);
+            var fail = Resolve(deviceId, needed, out set);
             if (fail != null)
             {
                 return fail;
@@ -134,7 +134,6 @@ namespace Gallaren.Ets.Telemetry.Server.Controllers
             short[] pcm;
             int sampleRate;
             long fxMs = 0;
-            int totalMs;
             try
             {
                 var clips = req.Ids.Select(id => set.Clips[id]).ToList();
@@ -170,7 +169,7 @@ namespace Gallaren.Ets.Telemetry.Server.Controllers
                 return VoiceReply.Error(503, "audio");
             }
 
-            totalMs = (int)((long)pcm.Length * 1000 / sampleRate);
+            int totalMs = (int)((long)pcm.Length * 1000 / sampleRate);
 
             Log.InfoFormat("Voice play {0}: {1} clips, {2}, {3} ms of audio, started in {4} ms",
                 req.ReqId, ids.Count, req.Fx == null ? "no effect" : "effect " + req.Fx.Id + " rendered in " + fxMs + " ms", totalMs, sw.ElapsedMilliseconds);

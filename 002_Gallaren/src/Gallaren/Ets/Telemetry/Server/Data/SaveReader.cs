@@ -38,9 +38,9 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 			// the keys of its own path.
 			var keys = new HashSet<string>(paths.SelectMany(p => p.Steps.Concat(p.Keys)));
 			var units = new HashSet<string>(paths.Select(p => p.Unit));
-			var found = new Dictionary<string, Unit>();
+			var byId = new Dictionary<string, Unit>();
 			// Unit names already taken, so a later unit with the same name is not used as a start.
-			var tried = new Dictionary<string, Unit>();
+			var starts = new Dictionary<string, Unit>();
 			Unit unit = null;
 			string id = null;
 			var inUnit = false;
@@ -67,8 +67,8 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 						// between " : " and " {".
 						id = line.Substring(split + 3, line.Length - split - 5);
 						var unitName = line.Substring(0, split);
-						if (units.Contains(unitName) && !tried.ContainsKey(unitName))
-							tried[unitName] = found[id] = unit = new Unit();
+						if (units.Contains(unitName) && !starts.ContainsKey(unitName))
+							starts[unitName] = byId[id] = unit = new Unit();
 					}
 				}
 				else if (line.Length >= 2 && line[0] == ' ')
@@ -87,7 +87,7 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 						continue;
 					// A unit no path starts at is still kept by its id, for references to reach.
 					if (unit == null)
-						found[id] = unit = new Unit();
+						byId[id] = unit = new Unit();
 					var raw = line.Substring(value + 2).Trim();
 					if (bracket < 0)
 						unit.Values[key] = raw;
@@ -113,10 +113,10 @@ namespace Gallaren.Ets.Telemetry.Server.Data
 			if (!closed)
 				throw new InvalidDataException("The save ends before its closing brace");
 			// One walker serves every path, so MaxValues bounds the reply as a whole.
-			var walker = new Walker { Units = found };
+			var walker = new Walker { Units = byId };
 			var result = new JObject();
 			foreach (var path in paths)
-				result[path.Text] = tried.TryGetValue(path.Unit, out var start) ? walker.Walk(start, path, 0) : JValue.CreateNull();
+				result[path.Text] = starts.TryGetValue(path.Unit, out var start) ? walker.Walk(start, path, 0) : JValue.CreateNull();
 			return result;
 		}
 

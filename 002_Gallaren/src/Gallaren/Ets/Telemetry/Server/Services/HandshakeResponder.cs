@@ -56,7 +56,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
             // The salt is nonceA followed by nonceB, 32 bytes. Of the 128 bytes requested, only
             // the first 64 are copied out: bytes 0–31 become the app-to-PC key and bytes 32–63 the
             // PC-to-app key.
-            var okm = Crypto.Hkdf(key, salt, "tsgps-relay-v1", 128);
+            var okm = Crypto.Hkdf(key, salt, Crypto.RelayInfo, 128);
 
             answer = new HandshakeAnswer
             {

@@ -167,7 +167,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 var inner = JsonConvert.SerializeObject(new { pcId = _pcId, name = PcName, candidates, port = _port, s = Crypto.Base64Url(secret) });
                 // Only the hash and the salt are sent in the clear; anyone holding the code can
                 // recompute this HKDF key from code and salt to open the envelope.
-                var k = Crypto.Hkdf(Encoding.UTF8.GetBytes(code), salt, "tsgps-pair-v1", 32);
+                var k = Crypto.Hkdf(Encoding.UTF8.GetBytes(code), salt, Crypto.PairInfo, 32);
                 var envelope = Crypto.SealEnvelope(k, inner);
 
                 var body = JsonConvert.SerializeObject(new

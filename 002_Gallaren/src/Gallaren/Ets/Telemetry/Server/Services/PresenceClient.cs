@@ -351,7 +351,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
 
         private async Task<bool> RegisterAsync(HubConnection hub, CancellationToken token)
         {
-            var registered = await hub.InvokeAsync<bool>("Register", _settings.PcId, 8, token);
+            var registered = await hub.InvokeAsync<bool>("Register", _settings.PcId, CloudConfig.ProtocolVersion, token);
             if (registered) MeasureIfStale();
             return registered;
         }

@@ -72,8 +72,8 @@ namespace Gallaren.Ets.Telemetry.Server.Services
             _loopbackPort = loopbackPort;
             // This side encrypts with its own direction and decrypts with the
             // other.
-            _encoder = new TunnelEncoder(keyPcToApp, 2);
-            _decoder = new TunnelDecoder(keyAppToPc, 1);
+            _encoder = new TunnelEncoder(keyPcToApp, TunnelEncoder.PcToApp);
+            _decoder = new TunnelDecoder(keyAppToPc, TunnelEncoder.AppToPc);
             DeviceId = deviceId;
         }
 
@@ -149,7 +149,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                     TcpClient client;
                     if (_streams.TryGetValue(streamId, out client))
                     {
-                        try { client.GetStream().Write(frame, 3, frame.Length - 3); }
+                        try { client.GetStream().Write(frame, TunnelFrame.HeaderSize, frame.Length - TunnelFrame.HeaderSize); }
                         catch (Exception) { CloseStream(streamId, notifyPeer: true); }
                     }
                     break;

@@ -57,7 +57,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                      grace > _graceUntil)
                 _graceUntil = grace;
 
-            if (game == false && window == WindowPresence.Absent && _window != WindowPresence.Absent)
+            if (!game && window == WindowPresence.Absent && _window != WindowPresence.Absent)
                 _graceUntil = DateTime.MinValue;
 
             _game = game;
@@ -316,7 +316,6 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 }
 
                 var parkedAt = DateTime.UtcNow;
-                int code;
                 lock (_lock)
                 {
                     _socket = socket;
@@ -325,7 +324,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                     Interlocked.Exchange(ref _lastFrame, parkedAt.Ticks);
                 }
 
-                code = await Hold(socket, cancel);
+                int code = await Hold(socket, cancel);
 
                 bool again = false;
                 lock (_lock)

@@ -132,7 +132,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 while ((read = _inflater.Inflate(_buffer)) > 0)
                     output.Write(_buffer, 0, read);
                 var message = output.ToArray();
-                if (message.Length < 3)
+                if (message.Length < TunnelFrame.HeaderSize)
                     throw new InvalidDataException("tunnel frame header missing");
                 return message;
             }

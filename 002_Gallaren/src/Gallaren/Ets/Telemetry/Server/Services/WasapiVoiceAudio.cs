@@ -123,8 +123,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
                 _pcm.BeginFadeOut(fadeMs);
                 // Disposal waits for the fade plus twice the latency, e.g. a 300 ms fade gives 500
                 // ms, so the faded tail passes through the output before it is torn down.
-                Task timer = Task.Delay(fadeMs + LatencyMs * 2);
-                timer.ContinueWith(_ => { Dispose(); });
+                Task.Delay(fadeMs + LatencyMs * 2).ContinueWith(_ => { Dispose(); });
             }
 
             public void Dispose()
