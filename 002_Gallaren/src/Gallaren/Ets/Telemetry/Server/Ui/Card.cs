@@ -38,7 +38,7 @@ public class Card : Panel
             // The faint blue halo covers the full bounds with a 3 px larger radius. The card is
             // then shrunk 3 px per side so the halo shows as a ring, and BorderColor is ignored in
             // favour of blue.
-            DarkTheme.FillRounded(e.Graphics, new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), Radius + 3, Color.FromArgb(30, DarkTheme.Blue));
+            DarkTheme.FillRounded(e.Graphics, rect, Radius + 3, Color.FromArgb(30, DarkTheme.Blue));
             rect = new RectangleF(3.5f, 3.5f, Width - 7, Height - 7);
         }
         DarkTheme.FillRounded(e.Graphics, rect, Radius, DarkTheme.Card, Highlight ? DarkTheme.Blue : BorderColor);

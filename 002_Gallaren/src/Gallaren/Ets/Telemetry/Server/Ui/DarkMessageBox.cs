@@ -9,7 +9,7 @@ using System;
 using System.Drawing;
 using System.Media;
 using System.Windows.Forms;
-using F = Gallaren.Ets.Telemetry.Server.Helpers.L;
+using Gallaren.Ets.Telemetry.Server.Helpers;
 
 namespace Gallaren.Ets.Telemetry.Server.Ui
 {
@@ -70,8 +70,8 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                 default: ink = DarkTheme.Link; wash = DarkTheme.MenuHover; break;
             }
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using (var wash_brush = new SolidBrush(wash))
-                g.FillEllipse(wash_brush, 0, 0, Width - 1, Height - 1);
+            using (var washBrush = new SolidBrush(wash))
+                g.FillEllipse(washBrush, 0, 0, Width - 1, Height - 1);
 
             // s scales the 32px design to the actual size; at 32x32 s is 1 and the pen 2.6px wide.
             float w = Width / 2f, h = Height / 2f, s = Width / 32f;
@@ -122,7 +122,7 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
             MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
         {
             var results = Results(buttons);
-            // Button captions come from F.Get lookups matching each result.
+            // Button captions come from L.Get lookups matching each result.
             return Show(owner, text, caption, icon, results, Array.ConvertAll(results, Label), defaultButton);
         }
 
@@ -156,8 +156,7 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                     TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
                 if (label.Height < mark.Height) label.Top += (mark.Height - label.Height) / 2; // centre short text beside the icon
 
-                var barHeight = 60;
-                var bar = new Panel { BackColor = DarkTheme.Header, Height = barHeight, Dock = DockStyle.Bottom };
+                var bar = new Panel { BackColor = DarkTheme.Header, Height = 60, Dock = DockStyle.Bottom };
                 // Width fits the label plus a 24px margin, never under 300px; the 32px icon at
                 // (24,24) puts the label at x = 72.
                 int width = Math.Max(label.Right + 24, 300);
@@ -197,9 +196,9 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                 dlg.AcceptButton = buttonList[Math.Min(defaultIndex, buttonList.Count - 1)];
                 // The Cancel button becomes the cancel button, else the No button, else the last
                 // one: for YesNoCancel that is Cancel, for YesNo it is No, for OK it is OK.
-                dlg.CancelButton = (IButtonControl)(buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.Cancel; })
+                dlg.CancelButton = buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.Cancel; })
                     ?? buttonList.Find(delegate (DarkButton b) { return b.DialogResult == DialogResult.No; })
-                    ?? buttonList[buttonList.Count - 1]);
+                    ?? buttonList[buttonList.Count - 1];
                 dlg.ActiveControl = (Control)dlg.AcceptButton; // focus the default button
 
                 if (owner == null) dlg.StartPosition = FormStartPosition.CenterScreen;
@@ -230,11 +229,11 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
         {
             switch (result)
             {
-                case DialogResult.Yes: return F.Get("dialog.yes");
-                case DialogResult.No: return F.Get("dialog.no");
-                case DialogResult.Cancel: return F.Get("dialog.cancel");
+                case DialogResult.Yes: return L.Get("dialog.yes");
+                case DialogResult.No: return L.Get("dialog.no");
+                case DialogResult.Cancel: return L.Get("dialog.cancel");
                 // Any other result, OK in practice, uses the OK caption.
-                default: return F.Get("dialog.ok");
+                default: return L.Get("dialog.ok");
             }
         }
 

@@ -44,7 +44,7 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                 // A segment's first word gets a space when the segment starts with one or the
                 // previous segment ended with one; later words always get one, and the very first
                 // run never does.
-                bool sb = spaceBefore || segment.StartsWith(" ");
+                bool spaced = spaceBefore || segment.StartsWith(" ");
                 spaceBefore = segment.EndsWith(" ");
                 foreach (string word in segment.Split(' '))
                 {
@@ -52,9 +52,9 @@ namespace Gallaren.Ets.Telemetry.Server.Ui
                     {
                         Font f = bold ? BoldFont : Font;
                         Size measured = TextRenderer.MeasureText(g, word, f, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
-                        runs.Add(new Run { Word = word, Bold = bold, SpaceBefore = sb && runs.Count > 0, Width = measured.Width });
+                        runs.Add(new Run { Word = word, Bold = bold, SpaceBefore = spaced && runs.Count > 0, Width = measured.Width });
                     }
-                    sb = true;
+                    spaced = true;
                 }
                 bold = !bold;
             }
