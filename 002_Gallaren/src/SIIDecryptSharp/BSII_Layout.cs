@@ -714,7 +714,7 @@ namespace SIIDecryptSharp
          */
         // The scan proper: finding, for each unresolved type, which shapes
         // still fit everywhere it is used.
-        #region Instability
+        #region Landing
 
         /// <summary>
         /// Does reading from <paramref name="o"/> keep landing on blocks?
@@ -726,10 +726,10 @@ namespace SIIDecryptSharp
         {
             // Maps each (offset, hypothesis) state to the most blocks counted on any path to it;
             // at most 64 steps are taken.
-            var work = new Dictionary<ValueTuple<int, Hyp>, int> { [(o, Hyp.Empty)] = 1 };
+            var work = new Dictionary<(int, Hyp), int> { [(o, Hyp.Empty)] = 1 };
             for (int depth = 0; depth < 64; depth++)
             {
-                var next = new Dictionary<ValueTuple<int, Hyp>, int>();
+                var next = new Dictionary<(int, Hyp), int>();
                 foreach (var pair in work)
                 {
                     var (at, h) = pair.Key;
@@ -743,7 +743,7 @@ namespace SIIDecryptSharp
                     // Only data blocks and definitions count; the end-of-definitions marker and
                     // blocks read through Walk move the offset without raising the count.
                     if (r.End >= 0) Keep(next, (r.End, h), read + (r.Block != null || r.NewDef != null ? 1 : 0));
-                    else if (r.End == -2)
+                    else if (r.End == Unknown)
                     {
                         // The block is walked under this state's hypothesis, which may split it
                         // into several states.
@@ -763,7 +763,7 @@ namespace SIIDecryptSharp
             return false;
         }
 
-        static void Keep(Dictionary<ValueTuple<int, Hyp>, int> states, ValueTuple<int, Hyp> key, int read)
+        static void Keep(Dictionary<(int, Hyp), int> states, (int, Hyp) key, int read)
         {
             // The larger count is kept, so a state reached by a longer run is not undercounted.
             if (!states.TryGetValue(key, out int prev) || prev < read) states[key] = read;
@@ -777,13 +777,13 @@ namespace SIIDecryptSharp
         /// the file or carry on for the given number of blocks, false when
         /// none of them does, null when there are too many to follow.
         /// </summary>
-        System.Nullable<bool> Chain(int o, IEnumerable<Hyp> start, int blocks)
+        bool? Chain(int o, IEnumerable<Hyp> start, int blocks)
         {
             // One state per starting hypothesis; duplicates merge in the set.
-            var work = new HashSet<ValueTuple<int, Hyp>>(start.Select(h => (o, h)));
+            var work = new HashSet<(int, Hyp)>(start.Select(h => (o, h)));
             for (int depth = 0; depth < blocks; depth++)
             {
-                var next = new HashSet<ValueTuple<int, Hyp>>();
+                var next = new HashSet<(int, Hyp)>();
                 foreach (var pair in work)
                 {
                     var (at, h) = pair;
@@ -836,7 +836,7 @@ namespace SIIDecryptSharp
             var starts = new List<Path> { new Path { Offset = end, H = h } };
             foreach (uint t in sd.Types)
             {
-                var states = new Dictionary<ValueTuple<int, Hyp>, Path>();
+                var states = new Dictionary<(int, Hyp), Path>();
                 int r = resolved[t & 255];
                 foreach (Path p in starts)
                 {
@@ -882,7 +882,7 @@ namespace SIIDecryptSharp
             }).ToList();
         }
 
-        static void Add(Dictionary<ValueTuple<int, Hyp>, Path> next, int end, Hyp h, Path from)
+        static void Add(Dictionary<(int, Hyp), Path> next, int end, Hyp h, Path from)
         {
             // Failed ends are dropped. When two paths reach the same end and hypothesis, the first
             // one stays, so its member offsets are the ones reported.

@@ -33,10 +33,10 @@ namespace FenraLix.VoiceFx
         public static float[] Shift(float[] x, int sampleRate, double pitchSemitones, double formantSemitones)
         {
             // Pitch factor in Q16, so +12 semitones gives 131072 and 0 gives 65536.
-            long half = (long)Math.Round(Math.Pow(2.0, pitchSemitones / 12.0) * 65536.0);
+            long pitch = (long)Math.Round(Math.Pow(2.0, pitchSemitones / 12.0) * 65536.0);
             // Formant factor in Q16. It sets how fast each grain reads the source.
             long size = (long)Math.Round(Math.Pow(2.0, formantSemitones / 12.0) * 65536.0);
-            if ((half == 65536 && size == 65536) || x.Length == 0) return (float[])x.Clone();
+            if ((pitch == 65536 && size == 65536) || x.Length == 0) return (float[])x.Clone();
 
             var marks = Marks(x, sampleRate);
             if (marks.Count == 0) return (float[])x.Clone();
@@ -84,7 +84,7 @@ namespace FenraLix.VoiceFx
                 }
                 // Example: a voiced period of 200 at +12 semitones steps by 200*65536/131072 =
                 // 100, so grains land twice as often and the pitch rises an octave.
-                var step = mk.Voiced ? (int)((long)length * 65536 / half) : length;  // unvoiced: pace, not pitch
+                var step = mk.Voiced ? (int)((long)length * 65536 / pitch) : length;  // unvoiced: pace, not pitch
                 // A step of at least 1 guarantees the loop ends.
                 pos += step < 1 ? 1 : step;
             }

@@ -136,7 +136,7 @@ namespace FenraLix.VoiceFx
             var names = new List<string>();
             foreach (var insert in plan.Before) names.Add(insert.Sound);
             foreach (var insert in plan.After) names.Add(insert.Sound);
-            if (!double.IsNaN(plan.StaticDb)) names.Add("static_bed");
+            if (!double.IsNaN(plan.StaticDb)) names.Add(VoiceFxCatalog.SoundStatic);
             return names.ToArray();
         }
 
@@ -184,9 +184,9 @@ namespace FenraLix.VoiceFx
             }
             // a radio's press-to-talk sounds go before and after the voice
             var tune = effect.Choice(values, "in");
-            if (tune != "none") plan.Before.Add(new Insert(tune, RadioSoundDb(tune)));
+            if (tune != VoiceFxCatalog.RadioNone) plan.Before.Add(new Insert(tune, RadioSoundDb(tune)));
             var sign = effect.Choice(values, "out");
-            if (sign != "none") plan.After.Add(new Insert(sign, RadioSoundDb(sign)));
+            if (sign != VoiceFxCatalog.RadioNone) plan.After.Add(new Insert(sign, RadioSoundDb(sign)));
             return plan;
         }
 
@@ -313,7 +313,7 @@ namespace FenraLix.VoiceFx
             foreach (var insert in plan.After) at = Place(output, at, sounds.Get(insert.Sound), level, insert.RelativeDb);
 
             if (!double.IsNaN(plan.StaticDb) && level > 0)
-                AddStatic(output, beforeAdded, contentEnd, voiceAt - beforeAdded, fades, sampleRate, level, plan.StaticDb, random, sounds.Get("static_bed"));
+                AddStatic(output, beforeAdded, contentEnd, voiceAt - beforeAdded, fades, sampleRate, level, plan.StaticDb, random, sounds.Get(VoiceFxCatalog.SoundStatic));
 
             // keep the voice region no louder than the dry voice; the whole signal
             // gives way together
