@@ -20,7 +20,7 @@ namespace SIIDecryptSharp
     /// block somewhere else and the rest of the file bears out whichever one
     /// is right. Spans that no reading explains are skipped and counted.
     /// </summary>
-    internal partial class BSII_Layout
+    internal class BSII_Layout
     {
         #region Shapes
 

@@ -120,7 +120,7 @@ namespace Gallaren.Ets.Telemetry.Server.Services
             if (joined.PeerPresent)
                 _peerTimer.Dispose();
 
-            Task.Run(new Func<Task>(SendLoop));
+            Task.Run(SendLoop);
         }
 
         private void OnRecv(byte[] wire)
